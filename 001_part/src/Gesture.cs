@@ -47,20 +47,24 @@ internal static class Gesture
 
 	private static IntPtr owner;
 
+	[ UnmanagedCallersOnly( EntryPoint = "ESInitialize" ) ]
 	public static IntPtr Initialize( IntPtr argv, int argc )
 	{
 		return IntPtr.Zero;
 	} // Initialize
 
+	[ UnmanagedCallersOnly( EntryPoint = "ESGetVersion" ) ]
 	public static int Version()
 	{
 		return 1;
 	} // Version
 
+	[ UnmanagedCallersOnly( EntryPoint = "ESFreeMem" ) ]
 	public static void Free( IntPtr pointer )
 	{
 	} // Free
 
+	[ UnmanagedCallersOnly( EntryPoint = "ESTerminate" ) ]
 	public static void Terminate()
 	{
 	} // Terminate
@@ -77,6 +81,7 @@ internal static class Gesture
 		return 0;
 	} // Number
 
+	[ UnmanagedCallersOnly( EntryPoint = "Begin" ) ]
 	public static unsafe int Begin( IntPtr argv, int argc, IntPtr result )
 	{
 		IntPtr window = GetActiveWindow();
@@ -100,6 +105,7 @@ internal static class Gesture
 		return Number( argv, result, 0.0 );
 	} // Begin
 
+	[ UnmanagedCallersOnly( EntryPoint = "Sample" ) ]
 	public static unsafe int Sample( IntPtr argv, int argc, IntPtr result )
 	{
 		Point p = new Point();
@@ -153,6 +159,7 @@ internal static class Gesture
 		return Number( argv, result, -2000000000000.0 );
 	} // Sample
 
+	[ UnmanagedCallersOnly( EntryPoint = "End" ) ]
 	public static unsafe int End( IntPtr argv, int argc, IntPtr result )
 	{
 		if ( owner != IntPtr.Zero )
