@@ -28,6 +28,7 @@ public class InstallEngineTests : IDisposable
   engine.VerifyPackage((percent, message) => { last = percent; reports++; });
   Assert.Equal(20, last);
   Assert.Equal(2, reports);
+  using (var logo = InstallEngine.Resource("logo.png")) Assert.True(logo.Length > 0);
  }
 
  [Fact]
