@@ -172,13 +172,13 @@ namespace CymeLia {
     throw;
    }finally{ try{ if(Directory.Exists(stage))DeleteStage(stage);}catch(Exception cleanup) when(RenameDenied(cleanup)){} }
   }
-  public void Uninstall(Action<int,string> progress){
+  public void Uninstall(Action<int,string> progress,CancellationToken cancel=default(CancellationToken)){
    CheckReady(true); var copies=ExistingCopies(); int n=0;
    var saved=SnapshotMaintenance(); var moves=new List<Tuple<string,string>>(); bool removedRegistration=false;
    try{
     // Copies are moved to a backup rather than deleted so rollback can put them back. The backups
     // stay under BackupRoot after a successful uninstall.
-    foreach(var d in copies){ ChildOf(d,Path.GetDirectoryName(d)); NoLinks(d); if(BundleId(d)!="com.textmotion.lite.ae")throw new IOException("The installation identity changed. No files were removed."); var backup=Path.Combine(BackupRoot,"uninstall-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(BackupRoot); Directory.Move(d,backup); moves.Add(Tuple.Create(d,backup)); progress((++n)*90/Math.Max(1,copies.Count),"Removing the extension…"); }
+    foreach(var d in copies){ cancel.ThrowIfCancellationRequested(); ChildOf(d,Path.GetDirectoryName(d)); NoLinks(d); if(BundleId(d)!="com.textmotion.lite.ae")throw new IOException("The installation identity changed. No files were removed."); var backup=Path.Combine(BackupRoot,"uninstall-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(BackupRoot); Directory.Move(d,backup); moves.Add(Tuple.Create(d,backup)); progress((++n)*90/Math.Max(1,copies.Count),"Removing the extension…"); }
     // The flag is set before the key is deleted, so a failure partway through deletion still
     // restores the snapshot.
     removedRegistration=true;

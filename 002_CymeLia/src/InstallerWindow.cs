@@ -380,14 +380,14 @@ namespace CymeLia {
       // Progress is created on the UI thread, so reports arrive there. From 70 percent on, Cancel
       // is disabled and cancellation is no longer offered.
       var report=new Progress<Tuple<int,string>>(delegate(Tuple<int, string> p) { progress.Value=p.Item1; status.Text=p.Item2; if(p.Item1>=70)cancel.IsEnabled=false;});
-            action = delegate { Action<int,string> report2=delegate(int p,string s){((IProgress<Tuple<int,string>>)report).Report(Tuple.Create(p,s));}; if(uninstall)engine.Uninstall(report2); else engine.Install(report2,cancellation.Token); };
+            action = delegate { Action<int,string> report2=delegate(int p,string s){((IProgress<Tuple<int,string>>)report).Report(Tuple.Create(p,s));}; if(uninstall)engine.Uninstall(report2,cancellation.Token); else engine.Install(report2,cancellation.Token); };
             try {
                 // The work runs off the UI thread; its exceptions come back at the await.
                 await Task.Run(action);
     running=false; ShowStep(4);
    } catch (OperationCanceledException) {
     running=false;
-    errorMessage = "Installation was cancelled before any existing plugin files were changed.";
+    errorMessage = uninstall?"Removal was cancelled. The plugin files were kept.":"Installation was cancelled before any existing plugin files were changed.";
     ShowStep(5);
             } catch (Exception ex) { running = false; errorMessage = ex.Message; WriteLog(ex); ShowStep(5); }
    }
