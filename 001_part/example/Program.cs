@@ -53,7 +53,6 @@ internal static unsafe class Example
 
 		double Call( delegate* unmanaged< IntPtr, int, IntPtr, int > function )
 		{
-			new Span< byte >( result, 16 ).Clear();
 			function( ( IntPtr ) argument, 1, ( IntPtr ) result );
 
 			return *( double* ) result;
