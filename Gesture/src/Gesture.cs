@@ -7,7 +7,7 @@ internal struct Point
 	public int X, Y;
 } // Point
 
-[ StructLayoutAttribute( LayoutKind.Explicit, Size = 48 ) ]
+[ StructLayout( LayoutKind.Explicit, Size = 48 ) ]
 internal struct Message
 {
 	[ FieldOffset( 36 ) ]
@@ -40,7 +40,7 @@ internal static class Gesture
 	private static extern short GetAsyncKeyState( int vKey );
 
 	[ DllImport( "user32.dll" ) ]
-	private static extern int GetCursorPos( ref Point LpPoint );
+	private static extern int GetCursorPos( ref Point lpPoint );
 
 	[ DllImport( "user32.dll" ) ]
 	private static extern int PeekMessageW( ref Message lpMsg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMsg );
@@ -97,7 +97,7 @@ internal static class Gesture
 				{
 					owner = window;
 
-					return Number( argv, result, ( int ) GetDpiForWindow( window ) );
+					return Number( argv, result, GetDpiForWindow( window ) );
 				} // if
 			} // if
 		} // if
