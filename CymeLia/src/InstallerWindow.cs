@@ -205,7 +205,7 @@ namespace CymeLia {
    if (e.Key != Key.Up && e.Key != Key.Down && e.Key != Key.Left && e.Key != Key.Right) return;
    // With only two choices, any arrow key moves to the other one; handling it stops the default
    // arrow navigation.
-   RadioButton other = sender == (object)mine ? everyone : mine; other.IsChecked = true; other.Focus(); e.Handled = true;
+   RadioButton other = sender == mine ? everyone : mine; other.IsChecked = true; other.Focus(); e.Handled = true;
   }
   void WireFeedback(Button button) {
    button.PreviewMouseLeftButtonDown += delegate { RecordPress(button); };
