@@ -136,7 +136,7 @@ namespace CymeLia {
    // which Directory.Move requires. The ".quantum-" prefix keeps ExistingCopies and DeleteStage
    // apart from real installs.
    Directory.CreateDirectory(ExtensionRoot); var stage=Path.Combine(ExtensionRoot,".quantum-stage-"+Guid.NewGuid().ToString("N")); var payload=Path.Combine(stage,"payload");
-   var moves=new List<Tuple<string,string>>(); bool movedTarget=false,finishing=false; MaintenanceSnapshot savedMaintenance=null;
+   var moves=new List<Tuple<string,string>>(); bool ownsTarget=false,finishing=false; MaintenanceSnapshot savedMaintenance=null;
    try{
     Directory.CreateDirectory(payload); Extract(payload,progress); cancel.ThrowIfCancellationRequested();
     // Re-check immediately before changing the installation, and preserve an unrelated extension with the same final folder name.
@@ -149,7 +149,7 @@ namespace CymeLia {
     foreach(var d in copies){ var backup=Path.Combine(BackupRoot,DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N")); ChildOf(backup,BackupRoot); Directory.CreateDirectory(BackupRoot); NoLinks(d); Directory.Move(d,backup); moves.Add(Tuple.Create(d,backup)); }
     progress(70,"Keeping a backup of your previous version…");
     if(TestFailAfterBackup)throw new IOException("Test rollback after backup.");
-    Publish(payload,ref movedTarget,progress); progress(85,"Finishing installation…");
+    Publish(payload,ref ownsTarget,progress); progress(85,"Finishing installation…");
     // From here on, the maintenance binary and registry may change, so rollback restores them only
     // when this flag is set.
     finishing=true;
@@ -165,7 +165,7 @@ namespace CymeLia {
    }catch{
     // Target is deleted only if Publish created it in this run. A pre-existing folder is left for
     // the backup restore below.
-    if(movedTarget&&Directory.Exists(Target)){ ChildOf(Target,ExtensionRoot); NoLinks(Target); Directory.Delete(Target,true); }
+    if(ownsTarget&&Directory.Exists(Target)){ ChildOf(Target,ExtensionRoot); NoLinks(Target); Directory.Delete(Target,true); }
     // Roll back in the reverse order in which backups were created.
     foreach(var move in moves.AsEnumerable().Reverse()) if(Directory.Exists(move.Item2)&&!Directory.Exists(move.Item1))Directory.Move(move.Item2,move.Item1);
     if(finishing) RestoreMaintenance(savedMaintenance);
